@@ -75,7 +75,11 @@ public class SupportTests
                     Number = "101", Name = "Oficina", Input = input, Task = norms.Nom025.Tasks.First(t => t.Lux == 300),
                     Lld = 0.9, Ldd = 0.9, BallastFactor = 1,
                     Result = LumenMethod.Calculate(input, null, [new FixtureGroup(light, 3000, 40, 4)]),
-                    Fixtures = [new() { Name = "Panel : 60x60", Photometry = "Lambertiana (sin IES)", LampLumens = 3000, Watts = 40, Count = 4, Light = light }],
+                    Fixtures =
+                    [
+                        new() { Name = "Panel : 60x60", Photometry = "Lambertiana (sin IES)", LampLumens = 3000, Watts = 40, Count = 4, Light = light },
+                        new() { Name = "Emergencia : 5 W", Photometry = "Lambertiana (sin IES)", Watts = 5, Count = 2 },
+                    ],
                     Grid = new GridResult(0, 0, 2.5, 0.75, new double[,] { { 300, 320 }, { 340, 360 } }),
                 },
             ],
@@ -90,7 +94,7 @@ public class SupportTests
         var html = File.ReadAllText(path);
 
         Assert.Contains("Oficinas &lt;Norte&gt;", html);
-        Assert.Contains("<td class=\"n\">8.00</td>", html);     // DPEA 4 × 40 W / 20 m²
+        Assert.Contains("<td class=\"n\">8.00</td>", html);     // DPEA 4 × 40 W / 20 m², sin las de emergencia dedicadas
         Assert.Contains("330 lx", html);                         // promedio de la retícula
         Assert.Contains("<td class=\"n\">1,000</td>", html);   // costo 400 kWh × 2.5 $/kWh
         Assert.Contains("Tabla UGR", html);

@@ -309,7 +309,9 @@ public static class ReportWriter
     private static double EvaluatedLux(RoomReport r) =>
         r.Grid is { PointCount: > 0 } g ? g.Average : r.Result.InstalledCount > 0 ? r.Result.InstalledLux : r.Result.DesignLux;
 
-    private static double Watts(RoomReport r) => r.Fixtures.Sum(f => f.Watts * f.Count);
+    // Potencia del local como la de su DPEA: la instalada (sin las de emergencia dedicadas) o la de la propuesta.
+    private static double Watts(RoomReport r) =>
+        r.Result.InstalledCount > 0 ? r.Result.InstalledWatts : r.Result.DesignDpea * r.Input.Area;
 
     private static string Verdict(bool ok) => ok ? "CUMPLE" : "NO CUMPLE";
 

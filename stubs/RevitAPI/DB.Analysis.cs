@@ -27,6 +27,9 @@ public class SpatialFieldManager : Element
         return _schemas.Count - 1;
     }
 
+    public IList<int> GetRegisteredResults() => Enumerable.Range(0, _schemas.Count).ToList();
+    public AnalysisResultSchema GetResultSchema(int idx) => _schemas[idx];
+
     public int AddSpatialFieldPrimitive() => _nextPrimitive++;
     public int AddSpatialFieldPrimitive(Face face, Transform trf) => _nextPrimitive++;
 

@@ -385,9 +385,9 @@ public sealed class MainWindow : Window
         List<(long, GridResult)> grids = [];
         Run("Mallas en la vista de Revit", _ => grids = _vm.CalculateGrids().Select(x => (x.Room.Data.Id, x.Grid)).ToList());
         if (grids.Count == 0) { _actionResult.Text = "Ningún local incluido tiene luminarias con flujo: no hay mallas que pintar."; return; }
-        Run("Mallas en la vista de Revit", _ => _session.ShowGrids(grids));
+        bool painted = Run("Mallas en la vista de Revit", _ => _session.ShowGrids(grids));
         _plan.Refresh();
-        _actionResult.Text = $"{grids.Count} mallas pintadas en la vista activa.";
+        if (painted) _actionResult.Text = $"{grids.Count} mallas pintadas en la vista activa.";
     }
 
     private void PlaceFixtures()
@@ -764,12 +764,12 @@ public sealed class MainWindow : Window
             var options = new ReportOptions();
             if (new ReportOptionsWindow(options) { Owner = this }.ShowDialog() != true) return;
             var path = Path.Combine(_session.OutputFolder(), "Memoria de cálculo.html");
-            Run("Memoria de cálculo", p =>
+            if (!Run("Memoria de cálculo", p =>
             {
                 _vm.CalculateEverything(p);
                 p("Escribiendo la memoria…");
                 ReportWriter.WriteHtml(_vm.BuildReport(), options, path);
-            });
+            })) return;
             _reportPath = path;
             open.IsEnabled = true;
             report.Text = "Memoria escrita en " + path;
@@ -803,17 +803,20 @@ public sealed class MainWindow : Window
 
     // ------------------------------------------------------------------ piezas
 
-    /// <summary>Trabajo largo en el hilo de la API con la ventana de progreso; los errores de Revit se muestran.</summary>
-    private void Run(string title, Action<Action<string>> work)
+    /// <summary>Trabajo largo en el hilo de la API con la ventana de progreso; los errores de Revit se muestran.
+    /// Devuelve si el trabajo terminó.</summary>
+    private bool Run(string title, Action<Action<string>> work)
     {
         try
         {
             using var progress = ProgressWindow.Open(this, "BELBEVO — " + title);
             work(progress.Report);
+            return true;
         }
         catch (Exception ex) when (ex is InvalidOperationException or Autodesk.Revit.Exceptions.ApplicationException)
         {
             MessageBox.Show(this, ex.Message, "BELBEVO — " + title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
         }
     }
 

@@ -106,7 +106,7 @@ public sealed class MainVm : Observable
     public double GridSpacing
     {
         get => _gridSpacing;
-        set { if (Set(ref _gridSpacing, Math.Clamp(value, 0.1, 5.0))) { Dirty = true; InvalidateResults(); } }
+        set { if (Set(ref _gridSpacing, Math.Clamp(value, 0.1, 5.0))) { Dirty = true; InvalidateResults(); foreach (var road in Roads) road.Recalculate(FixtureTypes, GridSpacing); } }
     }
 
     private RoomKind _kind;
@@ -1153,8 +1153,7 @@ public sealed class MainVm : Observable
         ForgetModelObjects();
         _rawInstances = _session.ReadFixtureInstances();
         ApplyTypeGeometry();
-        BuildRoads();
-        AssignFixtures();
+        RebuildRoadsAndZones();
         foreach (var vm in Rooms)
         {
             var (used, modelHeight) = ModelData(vm);

@@ -1152,7 +1152,6 @@ public sealed class MainVm : Observable
     {
         ForgetModelObjects();
         _rawInstances = _session.ReadFixtureInstances();
-        ApplyTypeGeometry();
         RebuildRoadsAndZones();
         foreach (var vm in Rooms)
         {

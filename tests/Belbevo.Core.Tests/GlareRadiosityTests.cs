@@ -1,5 +1,6 @@
 using Belbevo.Core.Calc;
 using Belbevo.Core.Photometry;
+using Rvt = Autodesk.Revit.DB;
 
 namespace Belbevo.Core.Tests;
 
@@ -137,5 +138,30 @@ public class GlareRadiosityTests
         Assert.Equal((19.0, -1.0, 25.0, 5.0), (same[1].MinX, same[1].MinY, same[1].MaxX, same[1].MaxY));
         Assert.Single(zones, z => z.TypeKey == 12);
         Assert.Equal(36, same[0].ToPolygon().Area, 6);
+    }
+
+    [Fact]
+    public void Zones_RebuiltAfterRoadFlag_ReadTheirOwnObjects()
+    {
+        // Two types, one cluster each: zones Z1 (type A) and Z2 (type B), ids -1 and -2.
+        var doc = new Rvt.Document();
+        var level = doc.Add(new Rvt.Level { Name = "N1" });
+        var family = doc.Add(new Rvt.Family { FamilyPlacementType = Rvt.FamilyPlacementType.OneLevelBased });
+        foreach (var (name, ox) in new[] { ("A", 0.0), ("B", 30.0) })
+        {
+            var symbol = doc.Add(new Rvt.FamilySymbol { Name = name, FamilyName = "Lum", Family = family, Category = new(Rvt.BuiltInCategory.OST_LightingFixtures) });
+            for (int i = 0; i < 6; i++)
+                doc.Add(new Rvt.FamilyInstance { Symbol = symbol, LevelId = level.Id, Category = symbol.Category,
+                    Location = new Rvt.LocationPoint(new Rvt.XYZ((ox + 2 * (i % 3)) / 0.3048, 2 * (i / 3) / 0.3048, 2.8 / 0.3048)) });
+        }
+        var uiapp = new Autodesk.Revit.UI.UIApplication(new()) { ActiveUIDocument = new(doc) };
+        var vm = new Belbevo.Revit.UI.MainVm(new Belbevo.Revit.Model.RevitSession(uiapp, doc)) { Kind = Belbevo.Revit.Model.RoomKind.Zone };
+        var oldZ1 = vm.StationsFor(vm.Rooms.Single(r => r.Data.Id == -1));
+
+        vm.FixtureTypes.Single(t => t.Name.EndsWith('A')).IsRoad = true;
+
+        var newZ1 = vm.Rooms.Single(r => r.Data.Id == -1);
+        Assert.Equal(29, newZ1.Data.Boundary.MinX, 6);
+        Assert.NotSame(oldZ1, vm.StationsFor(newZ1));
     }
 }

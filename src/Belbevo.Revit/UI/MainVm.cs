@@ -1030,6 +1030,8 @@ public sealed class MainVm : Observable
     {
         // Before the zones below are thrown away, so their settings are kept.
         SaveToModelIfDirty();
+        // New zones reuse the negative ids, so the objects read for the old ones are dropped.
+        foreach (var zone in _allRooms.Where(r => r.Kind == RoomKind.Zone)) _obstacleCache.Remove(zone.Id);
         _allRooms.RemoveAll(r => r.Kind == RoomKind.Zone);
         ApplyTypeGeometry();
         _allRooms.AddRange(BuildZones());

@@ -25,7 +25,7 @@ public sealed class LuminaireCatalog
             if (File.Exists(p) && JsonSerializer.Deserialize<LuminaireCatalog>(File.ReadAllText(p)) is { } c)
                 return new LuminaireCatalog { Types = new Dictionary<string, TypeSettings>(c.Types, StringComparer.OrdinalIgnoreCase) };
         }
-        catch (Exception ex) when (ex is JsonException or IOException) { }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { }
         return new LuminaireCatalog();
     }
 

@@ -62,7 +62,7 @@ public sealed class FixturePreview : Border
         _solid = new CheckBox { Content = "Sólido fotométrico", IsChecked = true,
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(8, 6, 8, 0), FontSize = 11 };
-        _solid.Click += (_, _) => Build();
+        _solid.Click += (_, _) => { Build(); _distance = _size * 2.1; UpdateCamera(); };
         stage.Children.Add(_solid);
 
         MouseLeftButtonDown += (_, e) => { _drag = e.GetPosition(stage); stage.CaptureMouse(); };

@@ -784,7 +784,7 @@ public sealed class MainWindow : Window
     {
         bool everything = rooms == null;
         SheetResult? result = null;
-        Run("Planos de fotometría", p =>
+        bool generated = Run("Planos de fotometría", p =>
         {
             p("Mallas de los locales…");
             var requests = _vm.BuildSheetRequests(rooms, roads);
@@ -794,7 +794,7 @@ public sealed class MainWindow : Window
             _vm.RecordGenerated(result, everything);
             _vm.SaveToModelIfDirty();
         });
-        _sheetResult.Text = result == null
+        if (generated) _sheetResult.Text = result == null
             ? "Nada que dibujar: ningún local o vialidad con malla calculada."
             : $"{result.SheetCount} planos generados." + (result.PdfPath is { } pdf ? "\nPDF: " + pdf : "")
               + string.Concat(result.Warnings.Select(w => "\n• " + w));

@@ -116,6 +116,7 @@ internal sealed class ProgressWindow : IDisposable
         timer.Start();
 
         _dispatcher = Dispatcher.CurrentDispatcher;
+        if (_closing) return; // disposed before the window was up: never show it
         _window.Show();
         _ready.Set();
         Dispatcher.Run();
@@ -134,11 +135,11 @@ internal sealed class ProgressWindow : IDisposable
 
     public void Dispose()
     {
+        _closing = true;
         if (_dispatcher == null)
         {
             return;
         }
-        _closing = true;
         _dispatcher.BeginInvoke(new Action(() =>
         {
             _window?.Close();

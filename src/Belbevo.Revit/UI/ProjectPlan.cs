@@ -391,11 +391,11 @@ public sealed class ProjectPlan : FrameworkElement
 
     private void ScaleBar(DrawingContext dc)
     {
-        double metres = 120 / _scale;
-        double power = Math.Pow(10, Math.Floor(Math.Log10(metres)));
+        double available = 120 / _scale, metres = available;
+        double power = Math.Pow(10, Math.Floor(Math.Log10(available)));
         foreach (double step in new[] { 1, 2, 5, 10 })
         {
-            if (power * step <= metres)
+            if (power * step <= available)
             {
                 metres = power * step;
             }

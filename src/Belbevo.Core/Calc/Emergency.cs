@@ -44,7 +44,7 @@ public static class Emergency
     public static EmergencyRequirement Requirement(EmergencyCriterion criterion, EmergencyArea area, double targetLux) =>
         criterion switch
         {
-            // NOM-025 Tabla 1: 50 lx para iluminación de emergencia; se compara la media, como el resto de la NOM (A4).
+            // NOM-025 Tabla 1: 50 lx para iluminación de emergencia; se compara la media, como el resto de la NOM.
             EmergencyCriterion.Nom025 => new(0, 50, 0, 0, "NOM-025-STPS-2008: 50 lx promedio (Tabla 1)"),
             EmergencyCriterion.Nfpa101 => new(1.1, 10.8, 40, 90,
                 "NFPA 101 §7.9.2.1: media ≥ 10.8 lx, mínima ≥ 1.1 lx, Emáx/Emín ≤ 40, 90 min"),

@@ -282,27 +282,27 @@ public sealed class PhotometricView : UserControl
         if (_scene is null) return 20;
         var outline = _scene.Outline;
         var viewportRatio = _viewport.ActualHeight > 10 ? _viewport.ActualWidth / _viewport.ActualHeight : 1.6;
-        return System.Math.Max(6d, System.Math.Max(outline.Width, outline.Depth * viewportRatio) * 1.25);
+        return Math.Max(6d, Math.Max(outline.Width, outline.Depth * viewportRatio) * 1.25);
     }
 
     private void Reset()
     {
         if (_scene is null) return;
         var outline = _scene.Outline;
-        var span = System.Math.Max(outline.Width, outline.Depth);
-        _target = new Point3D(0, _scene.Walls ? System.Math.Min(_scene.WallHeight * 0.25, 1.5) : 0.5, 0);
-        _distance = System.Math.Max(span * 1.85, 9);
+        var span = Math.Max(outline.Width, outline.Depth);
+        _target = new Point3D(0, _scene.Walls ? Math.Min(_scene.WallHeight * 0.25, 1.5) : 0.5, 0);
+        _distance = Math.Max(span * 1.85, 9);
         _orthoWidth = PlanWidth();
         UpdateCamera();
     }
 
     private void UpdateCamera()
     {
-        var azimuth = _azimuth * System.Math.PI / 180;
-        var elevation = System.Math.Min(_elevation, 89.9) * System.Math.PI / 180;
-        var eye = new Vector3D(System.Math.Cos(elevation) * System.Math.Cos(azimuth), System.Math.Sin(elevation), -System.Math.Cos(elevation) * System.Math.Sin(azimuth)) * _distance;
+        var azimuth = _azimuth * Math.PI / 180;
+        var elevation = Math.Min(_elevation, 89.9) * Math.PI / 180;
+        var eye = new Vector3D(Math.Cos(elevation) * Math.Cos(azimuth), Math.Sin(elevation), -Math.Cos(elevation) * Math.Sin(azimuth)) * _distance;
         var up = _elevation > 88
-            ? new Vector3D(-System.Math.Sin(azimuth), 0, -System.Math.Cos(azimuth))
+            ? new Vector3D(-Math.Sin(azimuth), 0, -Math.Cos(azimuth))
             : new Vector3D(0, 1, 0);
 
         if (_plan)
@@ -342,13 +342,13 @@ public sealed class PhotometricView : UserControl
         {
             if (_plan) { _plan = false; _elevation = 70; }
             _azimuth -= dx * 0.4;
-            _elevation = System.Math.Clamp(_elevation + dy * 0.3, 2, 90);
+            _elevation = Math.Clamp(_elevation + dy * 0.3, 2, 90);
         }
         else
         {
             // Pan in the camera plane, scaled to the distance.
             var camera = (ProjectionCamera)_viewport.Camera;
-            var forward = (Vector3D)camera.LookDirection; forward.Normalize();
+            var forward = camera.LookDirection; forward.Normalize();
             var right = Vector3D.CrossProduct(forward, camera.UpDirection);
             if (right.Length < 1e-6) right = new Vector3D(1, 0, 0);
             right.Normalize();
@@ -420,7 +420,7 @@ public sealed class PhotometricView : UserControl
         var surfaces = new Model3DGroup();
         BuildLights();
         var useFamilies = _scene.FixtureMeshes.Count > 0 && _scene.FixtureMatrices.Count == _scene.Fixtures.Count;
-        var drawFallbackFixtures = useFamilies ||
+        var skipFallbackFixtures = useFamilies ||
             (ShowArchitecture && _context.Any(m => m.Group == "Luminarias"));
         var outer = OuterLoop();
         // Without model floors, a plain slab just below the space's floor level.
@@ -433,7 +433,7 @@ public sealed class PhotometricView : UserControl
         if (_plane is not null) model.Children.Add(_plane);
         if (_fixtures.IsChecked == true && useFamilies)
             AddFamilies(model);
-        else if (_fixtures.IsChecked == true && !drawFallbackFixtures)
+        else if (_fixtures.IsChecked == true && !skipFallbackFixtures)
             foreach (var fixture in _scene.Fixtures) AddFixture(model, fixture);
 
         if (ShowArchitecture)
@@ -491,8 +491,8 @@ public sealed class PhotometricView : UserControl
         lights.Children.Add(new AmbientLight(Color.FromRgb(58, 60, 68)));
         lights.Children.Add(new DirectionalLight(Color.FromRgb(26, 28, 34), new Vector3D(-0.3, -1.0, -0.2)));
         var fixtures = _scene.Fixtures;
-        var step = System.Math.Max(1, (int)System.Math.Ceiling(fixtures.Count / 24.0));
-        var mount = System.Math.Max(2.5, fixtures.Count > 0 ? fixtures.Average(f => f.Z) - _scene.FloorZ : 3);
+        var step = Math.Max(1, (int)Math.Ceiling(fixtures.Count / 24.0));
+        var mount = Math.Max(2.5, fixtures.Count > 0 ? fixtures.Average(f => f.Z) - _scene.FloorZ : 3);
         for (var i = 0; i < fixtures.Count; i += step)
         {
             var f = fixtures[i];
@@ -543,13 +543,13 @@ public sealed class PhotometricView : UserControl
     {
         if (_cut.IsChecked != true || _scene is null) return null;
         var outline = _scene.Outline;
-        var axis = System.Math.Max(0, _cutAxis.SelectedIndex);
+        var axis = Math.Max(0, _cutAxis.SelectedIndex);
         var fraction = _cutPosition.Value;
         var position = axis switch
         {
             0 => outline.MinX + (outline.MaxX - outline.MinX) * fraction,
             1 => outline.MinY + (outline.MaxY - outline.MinY) * fraction,
-            _ => _scene.FloorZ + System.Math.Max(_scene.WallHeight, 3) * 1.1 * fraction,
+            _ => _scene.FloorZ + Math.Max(_scene.WallHeight, 3) * 1.1 * fraction,
         };
         return (axis, position);
     }
@@ -569,7 +569,7 @@ public sealed class PhotometricView : UserControl
         var cut = CutPlane();
         var geometry = new MeshGeometry3D();
         var positions = new Point3DCollection(source.Positions.Count / 3);
-        var indices = new System.Windows.Media.Int32Collection(source.Indices.Count);
+        var indices = new Int32Collection(source.Indices.Count);
         if (cut is null)
         {
             for (var i = 0; i < source.Positions.Count; i += 3) positions.Add(P(source.Positions[i], source.Positions[i + 1], source.Positions[i + 2]));
@@ -636,7 +636,7 @@ public sealed class PhotometricView : UserControl
             Mode.Degradado => ResultTexture.Render(grid, _style, _scale, shading: true, silhouette: true, export: false, maxLong: 1800),
             Mode.Valores => ResultTexture.Render(grid, _style.With(s => { s.Values = true; s.MarkMinMax = true; }),
                 _scale, shading: false, silhouette: true, export: true, maxLong: 1800),
-            Mode.Isolineas => ResultTexture.Render(grid, _style.With(s => { s.ColorFill = false; s.Isolines = true; s.IsolineWeight = System.Math.Max(2, s.IsolineWeight); }), _scale, shading: false, silhouette: true, export: true, maxLong: 1800),
+            Mode.Isolineas => ResultTexture.Render(grid, _style.With(s => { s.ColorFill = false; s.Isolines = true; s.IsolineWeight = Math.Max(2, s.IsolineWeight); }), _scale, shading: false, silhouette: true, export: true, maxLong: 1800),
             _ => ResultTexture.Render(grid, _style.With(s => s.MarkMinMax = true), _scale, shading: false, silhouette: true, export: true, maxLong: 1800),
         };
         var brush = new ImageBrush(texture) { Stretch = Stretch.Fill };
@@ -665,7 +665,7 @@ public sealed class PhotometricView : UserControl
         }
         if (polygon.Count < 3) return null;
         var mesh = new MeshGeometry3D();
-        foreach (var v in polygon) { mesh.Positions.Add(P(v.X, v.Y, grid.PlaneZ)); mesh.TextureCoordinates.Add(new System.Windows.Point(v.U, v.V)); }
+        foreach (var v in polygon) { mesh.Positions.Add(P(v.X, v.Y, grid.PlaneZ)); mesh.TextureCoordinates.Add(new Point(v.U, v.V)); }
         for (var k = 1; k < polygon.Count - 1; k++) { mesh.TriangleIndices.Add(0); mesh.TriangleIndices.Add(k + 1); mesh.TriangleIndices.Add(k); }
         // Render lights the plane by itself: black diffuse under an emissive texture.
         Material material = Render
@@ -684,26 +684,25 @@ public sealed class PhotometricView : UserControl
 
     private void AddFamilies(Model3DGroup group)
     {
-        var model = _scene;
+        var scene = _scene;
         // Family bodies draw in a flat grey; their lens faces glow.
         var fixtureMaterial = new MaterialGroup();
         fixtureMaterial.Children.Add(new DiffuseMaterial(new SolidColorBrush(Render ? Color.FromRgb(88, 92, 98) : Color.FromRgb(168, 174, 182))));
-        var fixtureBack = fixtureMaterial;
         var glow = new MaterialGroup();
         glow.Children.Add(new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(255, 250, 235))));
         glow.Children.Add(new EmissiveMaterial(new SolidColorBrush(Render ? Color.FromRgb(255, 246, 222) : Color.FromRgb(255, 226, 140))));
-        for (var i = 0; i < model.Fixtures.Count; i++)
+        for (var i = 0; i < scene.Fixtures.Count; i++)
         {
-            if (Beyond(model.Fixtures[i])) continue;
-            var matrix = model.FixtureMatrices[i];
+            if (Beyond(scene.Fixtures[i])) continue;
+            var matrix = scene.FixtureMatrices[i];
             if (matrix is not { Length: 12 }) continue;
-            if (!model.FixtureMeshes.TryGetValue(model.FixtureTypes[i], out var source)) { AddFixture(group, model.Fixtures[i]); continue; }
-            if (!_familyMeshes.TryGetValue(model.FixtureTypes[i], out var split)) _familyMeshes[model.FixtureTypes[i]] = split = Split(source);
+            if (!scene.FixtureMeshes.TryGetValue(scene.FixtureTypes[i], out var source)) { AddFixture(group, scene.Fixtures[i]); continue; }
+            if (!_familyMeshes.TryGetValue(scene.FixtureTypes[i], out var split)) _familyMeshes[scene.FixtureTypes[i]] = split = Split(source);
             var transform = new MatrixTransform3D(new Matrix3D(
                 matrix[0], matrix[2], -matrix[1], 0, matrix[3], matrix[5], -matrix[4], 0,
-                matrix[6], matrix[8], -matrix[7], 0, matrix[9] - _cx, matrix[11] - model.FloorZ, -(matrix[10] - _cy), 1));
+                matrix[6], matrix[8], -matrix[7], 0, matrix[9] - _cx, matrix[11] - scene.FloorZ, -(matrix[10] - _cy), 1));
             transform.Freeze();
-            if (split.Opaque is not null) group.Children.Add(new GeometryModel3D(split.Opaque, fixtureMaterial) { BackMaterial = fixtureBack, Transform = transform });
+            if (split.Opaque is not null) group.Children.Add(new GeometryModel3D(split.Opaque, fixtureMaterial) { BackMaterial = fixtureMaterial, Transform = transform });
             if (split.Emissive is not null) group.Children.Add(new GeometryModel3D(split.Emissive, glow) { BackMaterial = glow, Transform = transform });
         }
     }
@@ -719,13 +718,13 @@ public sealed class PhotometricView : UserControl
         for (var i = 0; i < source.Indices.Count; i += 3)
         {
             var ia = source.Indices[i] * 3; var ib = source.Indices[i + 1] * 3; var ic = source.Indices[i + 2] * 3;
-            var a = new System.Windows.Media.Media3D.Vector3D(p[ia], p[ia + 1], p[ia + 2]);
-            var b = new System.Windows.Media.Media3D.Vector3D(p[ib], p[ib + 1], p[ib + 2]);
-            var c = new System.Windows.Media.Media3D.Vector3D(p[ic], p[ic + 1], p[ic + 2]);
-            var normal = System.Windows.Media.Media3D.Vector3D.CrossProduct(b - a, c - a);
-            var target = normal.Length > 1e-12 && System.Math.Abs(normal.Z / normal.Length) > 0.85
+            var a = new Vector3D(p[ia], p[ia + 1], p[ia + 2]);
+            var b = new Vector3D(p[ib], p[ib + 1], p[ib + 2]);
+            var c = new Vector3D(p[ic], p[ic + 1], p[ic + 2]);
+            var normal = Vector3D.CrossProduct(b - a, c - a);
+            var target = normal.Length > 1e-12 && Math.Abs(normal.Z / normal.Length) > 0.85
                          && LowestFace(a, b, c, source) ? emissive : opaque;
-            foreach (var v in new[] { a, b, c }) { target.TriangleIndices.Add(target.Positions.Count); target.Positions.Add(new System.Windows.Media.Media3D.Point3D(v.X, v.Y, v.Z)); }
+            foreach (var v in new[] { a, b, c }) { target.TriangleIndices.Add(target.Positions.Count); target.Positions.Add(new Point3D(v.X, v.Y, v.Z)); }
         }
         opaque.Freeze(); emissive.Freeze();
         return (opaque.Positions.Count > 0 ? opaque : null, emissive.Positions.Count > 0 ? emissive : null);
@@ -736,16 +735,16 @@ public sealed class PhotometricView : UserControl
     /// measured once per mesh and cached.
     /// </summary>
     private static bool LowestFace(
-        System.Windows.Media.Media3D.Vector3D a, System.Windows.Media.Media3D.Vector3D b,
-        System.Windows.Media.Media3D.Vector3D c, ContextMesh source)
+        Vector3D a, Vector3D b,
+        Vector3D c, ContextMesh source)
     {
         if (!Bottoms.TryGetValue(source, out var bottom))
         {
             var floor = double.MaxValue; var top = double.MinValue;
-            for (var i = 2; i < source.Positions.Count; i += 3) { floor = System.Math.Min(floor, source.Positions[i]); top = System.Math.Max(top, source.Positions[i]); }
+            for (var i = 2; i < source.Positions.Count; i += 3) { floor = Math.Min(floor, source.Positions[i]); top = Math.Max(top, source.Positions[i]); }
             Bottoms[source] = bottom = floor + (top - floor) * 0.25;
         }
-        return System.Math.Max(a.Z, System.Math.Max(b.Z, c.Z)) <= bottom;
+        return Math.Max(a.Z, Math.Max(b.Z, c.Z)) <= bottom;
     }
 
     /// <summary>The surfaces mode, when the scene carries calculated surfaces.</summary>
@@ -756,12 +755,12 @@ public sealed class PhotometricView : UserControl
 
     private LuxScale DaylightScale()
     {
-        var bands = System.Math.Clamp(_style.Bands, 3, 16);
+        var bands = Math.Clamp(_style.Bands, 3, 16);
         var grid = _scene.Daylight;
-        var ceiling = System.Math.Min(grid.Max, System.Math.Max(4, grid.Average * 2.5));
+        var ceiling = Math.Min(grid.Max, Math.Max(4, grid.Average * 2.5));
         foreach (var step in new[] { 0.25, 0.5, 1, 2, 2.5, 5, 10 })
             if (step * bands >= ceiling) return new LuxScale(0, step, bands);
-        return new LuxScale(0, System.Math.Ceiling(ceiling / bands), bands);
+        return new LuxScale(0, Math.Ceiling(ceiling / bands), bands);
     }
 
     /// <summary>One scale for every surface, topped at the 98th percentile of the sampled values
@@ -771,7 +770,7 @@ public sealed class PhotometricView : UserControl
         var values = new List<double>();
         foreach (var surface in _scene.Surfaces)
         {
-            var stride = System.Math.Max(1, surface.Rows * surface.Columns / 8000);
+            var stride = Math.Max(1, surface.Rows * surface.Columns / 8000);
             var index = 0;
             var raw = surface.Lux;
             for (var row = raw.GetLowerBound(0); row <= raw.GetUpperBound(0); row++)
@@ -783,7 +782,7 @@ public sealed class PhotometricView : UserControl
         }
         if (values.Count == 0) return _style.ScaleFor(_scene.Grid.Min, _scene.Grid.Max);
         values.Sort();
-        var high = System.Math.Max(values[(int)((values.Count - 1) * 0.98)], _scene.Grid.Average);
+        var high = Math.Max(values[(int)((values.Count - 1) * 0.98)], _scene.Grid.Average);
         return _style.ScaleFor(values[0], high);
     }
 
@@ -798,12 +797,12 @@ public sealed class PhotometricView : UserControl
             var brush = new ImageBrush(ResultTexture.Render(surface.AsGrid(), _style, _scale, shading: false,
                 silhouette: true, export: false, maxLong: 900)) { Stretch = Stretch.Fill };
             RenderOptions.SetBitmapScalingMode(brush, BitmapScalingMode.HighQuality);
-            var corners = new List<(Vec3 Point, System.Windows.Point Uv)>
+            var corners = new List<(Vec3 Point, Point Uv)>
             {
-                (surface.Origin, new System.Windows.Point(0, 1)),
-                (surface.Origin + surface.AxisU * surface.Width, new System.Windows.Point(1, 1)),
-                (surface.Origin + surface.AxisU * surface.Width + surface.AxisV * surface.Height, new System.Windows.Point(1, 0)),
-                (surface.Origin + surface.AxisV * surface.Height, new System.Windows.Point(0, 0)),
+                (surface.Origin, new Point(0, 1)),
+                (surface.Origin + surface.AxisU * surface.Width, new Point(1, 1)),
+                (surface.Origin + surface.AxisU * surface.Width + surface.AxisV * surface.Height, new Point(1, 0)),
+                (surface.Origin + surface.AxisV * surface.Height, new Point(0, 0)),
             };
             if (cut is { } c) corners = ClipUv(corners, c.Axis, c.Position);
             if (corners.Count < 3) continue;
@@ -829,11 +828,11 @@ public sealed class PhotometricView : UserControl
     }
 
     /// <summary>Clips a quad with per-corner UVs against the half-space on one axis's near side</summary>
-    private static List<(Vec3 Point, System.Windows.Point Uv)> ClipUv(
-        List<(Vec3 Point, System.Windows.Point Uv)> poly, int axis, double limit)
+    private static List<(Vec3 Point, Point Uv)> ClipUv(
+        List<(Vec3 Point, Point Uv)> poly, int axis, double limit)
     {
         double Of(Vec3 p, int axis) => axis == 1 ? p.Y : axis == 0 ? p.X : p.Z;
-        var output = new List<(Vec3 Point, System.Windows.Point Uv)>();
+        var output = new List<(Vec3 Point, Point Uv)>();
         for (var i = 0; i < poly.Count; i++)
         {
             var (a, ua) = poly[i]; var (b, ub) = poly[(i + 1) % poly.Count];
@@ -844,7 +843,7 @@ public sealed class PhotometricView : UserControl
             {
                 var factor = (limit - Of(a, axis)) / (Of(b, axis) - Of(a, axis));
                 output.Add((a + (b - a) * factor,
-                    new System.Windows.Point(ua.X + (ub.X - ua.X) * factor, ua.Y + (ub.Y - ua.Y) * factor)));
+                    new Point(ua.X + (ub.X - ua.X) * factor, ua.Y + (ub.Y - ua.Y) * factor)));
             }
         }
         return output;
@@ -866,11 +865,11 @@ public sealed class PhotometricView : UserControl
         {
             var azimuth = 360.0 * plane / BeamPlanes;
             var peak = 0.0;
-            for (double gamma = 0; gamma <= 90; gamma++) peak = System.Math.Max(peak, photometry.Candela(gamma, azimuth));
+            for (double gamma = 0; gamma <= 90; gamma++) peak = Math.Max(peak, photometry.Candela(gamma, azimuth));
             var half = 80.0;                                 // 80-degree field when the candela never drops to half the peak
             if (peak > 0) for (double gamma = 0; gamma <= 85; gamma += 0.5)
                     if (photometry.Candela(gamma, azimuth) < peak * 0.5) { half = gamma; break; }
-            profile[plane] = System.Math.Clamp(half, 4, 80);
+            profile[plane] = Math.Clamp(half, 4, 80);
         }
         return _beamProfiles[photometry] = profile;
     }
@@ -887,32 +886,32 @@ public sealed class PhotometricView : UserControl
         if (fixtures.Count == 0) return;
 
         // At most about 90 beams; the more are drawn, the fainter each one.
-        var step = System.Math.Max(1, (int)System.Math.Ceiling(fixtures.Count / 90.0));
+        var step = Math.Max(1, (int)Math.Ceiling(fixtures.Count / 90.0));
         var drawn = (fixtures.Count + step - 1) / step;
-        var boost = System.Math.Sqrt(10.0 / System.Math.Max(10, drawn));
-        var beam = new System.Windows.Media.LinearGradientBrush { StartPoint = new System.Windows.Point(0.5, 0), EndPoint = new System.Windows.Point(0.5, 1) };
+        var boost = Math.Sqrt(10.0 / Math.Max(10, drawn));
+        var beam = new LinearGradientBrush { StartPoint = new Point(0.5, 0), EndPoint = new Point(0.5, 1) };
         if (Render)
         {
             // Render's beams are lighter and fade out before the plane.
-            var a = (byte)System.Math.Clamp(95 * boost, 22, 95);
-            beam.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromArgb(a, 255, 236, 196), 0));
-            beam.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromArgb((byte)(a / 3.4), 255, 230, 180), 0.6));
-            beam.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromArgb(0, 255, 230, 180), 1));
+            var a = (byte)Math.Clamp(95 * boost, 22, 95);
+            beam.GradientStops.Add(new GradientStop(Color.FromArgb(a, 255, 236, 196), 0));
+            beam.GradientStops.Add(new GradientStop(Color.FromArgb((byte)(a / 3.4), 255, 230, 180), 0.6));
+            beam.GradientStops.Add(new GradientStop(Color.FromArgb(0, 255, 230, 180), 1));
         }
         else
         {
-            var a = (byte)System.Math.Clamp(120 * boost, 40, 120);
-            beam.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromArgb(a, 255, 196, 70), 0));
-            beam.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromArgb((byte)(a / 3), 255, 205, 90), 0.65));
-            beam.GradientStops.Add(new System.Windows.Media.GradientStop(System.Windows.Media.Color.FromArgb(0, 255, 210, 100), 1));
+            var a = (byte)Math.Clamp(120 * boost, 40, 120);
+            beam.GradientStops.Add(new GradientStop(Color.FromArgb(a, 255, 196, 70), 0));
+            beam.GradientStops.Add(new GradientStop(Color.FromArgb((byte)(a / 3), 255, 205, 90), 0.65));
+            beam.GradientStops.Add(new GradientStop(Color.FromArgb(0, 255, 210, 100), 1));
         }
         beam.Freeze();
-        System.Windows.Media.Media3D.Material beamMaterial;
+        Material beamMaterial;
         if (!Render)
         {
             var singleColorGroup = new MaterialGroup();
             singleColorGroup.Children.Add(new DiffuseMaterial(beam));
-            singleColorGroup.Children.Add(new EmissiveMaterial(new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)(40 * boost), 255, 190, 60))));
+            singleColorGroup.Children.Add(new EmissiveMaterial(new SolidColorBrush(Color.FromArgb((byte)(40 * boost), 255, 190, 60))));
             beamMaterial = singleColorGroup;
         }
         else
@@ -931,25 +930,25 @@ public sealed class PhotometricView : UserControl
             var profile = BeamProfile(i < scene.FixtureLights.Count ? scene.FixtureLights[i] : null);
 
             // Where this fixture points: its axis and nadir from the scene, downwards by default.
-            var axis = Aiming.Aim(i < scene.FixtureAxes.Count ? scene.FixtureAxes[i] : new Vec3(1, 0, 0),
+            var aim = Aiming.Aim(i < scene.FixtureAxes.Count ? scene.FixtureAxes[i] : new Vec3(1, 0, 0),
                 i < scene.FixtureNadirs.Count ? scene.FixtureNadirs[i] : new Vec3(0, 0, -1), 0, 0);
-            var down = axis.Item2;
-            var across = axis.Item1;
+            var down = aim.Nadir;
+            var across = aim.AxisC0;
             var side = across.Cross(down);
 
             var ring = mesh.Positions.Count;
             for (var c = 0; c <= BeamPlanes; c++)
             {
-                var theta = 2 * System.Math.PI * c / BeamPlanes;
-                var half = System.Math.Min(profile[c % BeamPlanes], 85) * System.Math.PI / 180;
-                var radial = across * System.Math.Cos(theta) + side * System.Math.Sin(theta);
-                var dir = down * System.Math.Cos(half) + radial * System.Math.Sin(half);
+                var theta = 2 * Math.PI * c / BeamPlanes;
+                var half = Math.Min(profile[c % BeamPlanes], 85) * Math.PI / 180;
+                var radial = across * Math.Cos(theta) + side * Math.Sin(theta);
+                var dir = down * Math.Cos(half) + radial * Math.Sin(half);
                 // Reach the work plane, but never farther than three times the drop.
-                var reach = dir.Z < -0.05 ? System.Math.Min((fixture.Z - planeZ - 0.02) / -dir.Z, 3 * drop) : 3 * drop;
+                var reach = dir.Z < -0.05 ? Math.Min((fixture.Z - planeZ - 0.02) / -dir.Z, 3 * drop) : 3 * drop;
                 mesh.Positions.Add(P(fixture.X + down.X * 0.05, fixture.Y + down.Y * 0.05, fixture.Z + down.Z * 0.05));
-                mesh.TextureCoordinates.Add(new System.Windows.Point(c / (double)BeamPlanes, 0));
+                mesh.TextureCoordinates.Add(new Point(c / (double)BeamPlanes, 0));
                 mesh.Positions.Add(P(fixture.X + dir.X * reach, fixture.Y + dir.Y * reach, fixture.Z + dir.Z * reach));
-                mesh.TextureCoordinates.Add(new System.Windows.Point(c / (double)BeamPlanes, 1));
+                mesh.TextureCoordinates.Add(new Point(c / (double)BeamPlanes, 1));
             }
             // One triangle per C-step: every ring starts at the same point below the lens.
             for (var c = 0; c < BeamPlanes; c++)
@@ -976,8 +975,8 @@ public sealed class PhotometricView : UserControl
                          + (CutPlane() is { } c ? " · corte " + (c.Axis == 0 ? "X" : c.Axis == 1 ? "Y" : "en altura") : "");
 
         _kpis.Children.Clear();
-        var dax = scene.TargetLux <= 0 || grid.Average >= scene.TargetLux - 0.5;
-        _kpis.Children.Add(Kpi("Em", grid.Average.ToString(format) + " lx", dax ? Color.FromRgb(46, 125, 79) : Color.FromRgb(163, 39, 26)));
+        var meetsTarget = scene.TargetLux <= 0 || grid.Average >= scene.TargetLux - 0.5;
+        _kpis.Children.Add(Kpi("Em", grid.Average.ToString(format) + " lx", meetsTarget ? Color.FromRgb(46, 125, 79) : Color.FromRgb(163, 39, 26)));
         if (scene.TargetLux > 0) _kpis.Children.Add(Kpi("Requerido", scene.TargetLux.ToString(format) + " lx"));
         _kpis.Children.Add(Kpi("Emín", grid.Min.ToString(format) + " lx"));
         _kpis.Children.Add(Kpi("Emín/Em", $"{grid.UniformityMinAvg:0.00}"));
@@ -994,12 +993,12 @@ public sealed class PhotometricView : UserControl
         }
 
         _legend.Children.Clear();
-        var ink = Render ? (Brush)Brushes.White : Ink;
+        var ink = Render ? Brushes.White : Ink;
         if (Render)
         {
             // Render's legend: a dark-to-warm bar between the grid's minimum and maximum.
             _legend.Children.Add(new TextBlock { Text = "RENDER DE LUZ · EXPOSICIÓN AUTOMÁTICA", FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = ink, Margin = new Thickness(0, 0, 0, 4) });
-            var bar = new System.Windows.Shapes.Rectangle { Width = 240, Height = 10, RadiusX = 2, RadiusY = 2, Fill = new LinearGradientBrush(Color.FromRgb(34, 36, 40), System.Windows.Media.Color.FromRgb(255, 238, 208), 0) };
+            var bar = new System.Windows.Shapes.Rectangle { Width = 240, Height = 10, RadiusX = 2, RadiusY = 2, Fill = new LinearGradientBrush(Color.FromRgb(34, 36, 40), Color.FromRgb(255, 238, 208), 0) };
             _legend.Children.Add(bar);
             var scale = new DockPanel { Width = 240 };
             var top = new TextBlock { Text = grid.Max.ToString(format) + " lx", Foreground = ink, FontSize = 10.5 };
@@ -1017,7 +1016,7 @@ public sealed class PhotometricView : UserControl
             var labelFormat = _style.Format(_scale.High);
             for (var i = 0; i < _palette.Length; i++)
             {
-                var cell = new StackPanel { Margin = new System.Windows.Thickness(0, 0, 1, 0) };
+                var cell = new StackPanel { Margin = new Thickness(0, 0, 1, 0) };
                 cell.Children.Add(new System.Windows.Shapes.Rectangle { Width = 46, Height = 10, Fill = new SolidColorBrush(_palette[i]) });
                 cell.Children.Add(new TextBlock { Text = _scale.Boundary(i).ToString(labelFormat), FontSize = 10, Foreground = Ink });
                 scale.Children.Add(cell);
@@ -1042,7 +1041,7 @@ public sealed class PhotometricView : UserControl
         var scale = new StackPanel { Orientation = Orientation.Horizontal };
         for (var i = 0; i < _palette.Length; i++)
         {
-            var cell = new StackPanel { Margin = new System.Windows.Thickness(0, 0, 1, 0) };
+            var cell = new StackPanel { Margin = new Thickness(0, 0, 1, 0) };
             cell.Children.Add(new System.Windows.Shapes.Rectangle { Width = 46, Height = 10, Fill = new SolidColorBrush(_palette[i]) });
             cell.Children.Add(new TextBlock { Text = _scale.Boundary(i).ToString("0.##"), FontSize = 10, Foreground = Ink });
             scale.Children.Add(cell);
@@ -1050,11 +1049,11 @@ public sealed class PhotometricView : UserControl
         _legend.Children.Add(scale);
     }
 
-    private Border Kpi(string label, string value, System.Windows.Media.Color? accent = null)
+    private Border Kpi(string label, string value, Color? accent = null)
     {
         var panel = new StackPanel();
         panel.Children.Add(new TextBlock { Text = label, FontSize = 10.5, Foreground = Render ? new SolidColorBrush(Color.FromRgb(190, 205, 218)) : Muted });
-        panel.Children.Add(new TextBlock { Text = value, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = accent is { } a ? new SolidColorBrush(Render ? (a.R > a.G ? Color.FromRgb(255, 140, 125) : Color.FromRgb(140, 220, 170)) : a) : (Brush)(Render ? Brushes.White : Ink) });
+        panel.Children.Add(new TextBlock { Text = value, FontSize = 16, FontWeight = FontWeights.Bold, Foreground = accent is { } a ? new SolidColorBrush(Render ? (a.R > a.G ? Color.FromRgb(255, 140, 125) : Color.FromRgb(140, 220, 170)) : a) : (Render ? Brushes.White : Ink) });
         return new Border
         {
             Child = panel, Padding = new Thickness(10, 5, 12, 6), Margin = new Thickness(6, 0, 0, 0),
@@ -1086,7 +1085,7 @@ public sealed class PhotometricView : UserControl
         _probe.Text = "";
         var width = (int)(_stage.ActualWidth * scale);
         var height = (int)(_stage.ActualHeight * scale);
-        var bitmap = new RenderTargetBitmap(width, height, 96 * scale, 96 * scale, System.Windows.Media.PixelFormats.Pbgra32);
+        var bitmap = new RenderTargetBitmap(width, height, 96 * scale, 96 * scale, PixelFormats.Pbgra32);
         bitmap.Render(_stage);
         bitmap.Freeze();
         return bitmap;
@@ -1117,7 +1116,7 @@ public sealed class PhotometricView : UserControl
     {
         var image = Capture();
         if (image is null) return;
-        System.Windows.Clipboard.SetImage(image);
+        Clipboard.SetImage(image);
         _probe.Text = "Imagen copiada";
     }
 
@@ -1159,7 +1158,7 @@ public sealed class PhotometricView : UserControl
 
     /// <summary>Outer loop of the space outline, for the visual floor and walls</summary>
     private IReadOnlyList<Point2> OuterLoop() =>
-        _scene.Outline.Loops.OrderByDescending(l => System.Math.Abs(Area(l))).First();
+        _scene.Outline.Loops.OrderByDescending(l => Math.Abs(Area(l))).First();
 
     private static double Area(IReadOnlyList<Point2> loop)
     {
@@ -1232,14 +1231,14 @@ public sealed class PhotometricView : UserControl
         var bottom = _scene.FloorZ;
         var top = _scene.FloorZ + _scene.WallHeight;
         var cut = CutPlane();
-        if (cut is { Axis: 2, Position: var cutAt }) top = System.Math.Min(top, cutAt);
+        if (cut is { Axis: 2, Position: var cutAt }) top = Math.Min(top, cutAt);
         for (var i = 0; i < loop.Count; i++)
         {
             var a = loop[i];
             var b = loop[(i + 1) % loop.Count];
             // A vertical cut drops the walls that reach past it.
             if (cut is { Axis: < 2 } vertical &&
-                (vertical.Axis == 0 ? System.Math.Max(a.X, b.X) : System.Math.Max(a.Y, b.Y)) > vertical.Position) continue;
+                (vertical.Axis == 0 ? Math.Max(a.X, b.X) : Math.Max(a.Y, b.Y)) > vertical.Position) continue;
             var start = mesh.Positions.Count;
             mesh.Positions.Add(P(a.X, a.Y, bottom)); mesh.Positions.Add(P(b.X, b.Y, bottom));
             mesh.Positions.Add(P(b.X, b.Y, top)); mesh.Positions.Add(P(a.X, a.Y, top));
@@ -1279,7 +1278,7 @@ public sealed class PhotometricView : UserControl
     {
         var dir = b - a;
         if (dir.Length < 1e-9) dir = new Vector3D(0, 1e-3, 0);
-        var side = Vector3D.CrossProduct(dir, System.Math.Abs(dir.Y) > 0.9 * dir.Length ? new Vector3D(1, 0, 0) : new Vector3D(0, 1, 0));
+        var side = Vector3D.CrossProduct(dir, Math.Abs(dir.Y) > 0.9 * dir.Length ? new Vector3D(1, 0, 0) : new Vector3D(0, 1, 0));
         side.Normalize();
         var up = Vector3D.CrossProduct(side, dir); up.Normalize();
         side *= thickness / 2; up *= thickness / 2;

@@ -116,7 +116,7 @@ public sealed class FixturePreview : Border
             var geo = new MeshGeometry3D();
             for (int i = 0; i < cm.Positions.Count; i += 3)
                 geo.Positions.Add(new Point3D(cm.Positions[i], cm.Positions[i + 2], -cm.Positions[i + 1]));
-            geo.TriangleIndices = new System.Windows.Media.Int32Collection(cm.Indices);
+            geo.TriangleIndices = new Int32Collection(cm.Indices);
             var mat = new DiffuseMaterial(new SolidColorBrush(Color.FromRgb(196, 200, 206)));
             group.Children.Add(new GeometryModel3D(geo, mat) { BackMaterial = mat });
         }

@@ -233,7 +233,7 @@ public sealed class FixtureTypeVm : Observable
                     ? "La familia pide «" + IesFileName + "», que no está en las carpetas de IES."
                     : "La familia no tiene fotometría asignada en Revit.";
 
-            var lines = new List<string> { System.IO.Path.GetFileName(_ies.FilePath) };
+            var lines = new List<string> { Path.GetFileName(_ies.FilePath) };
             if (_ies.Manufacturer.Length > 0) lines.Add("Fabricante: " + _ies.Manufacturer);
             if (_ies.CatalogNumber.Length > 0) lines.Add("Catálogo: " + _ies.CatalogNumber);
             if (_ies.LuminaireName.Length > 0) lines.Add("Luminaria: " + _ies.LuminaireName);
@@ -280,7 +280,7 @@ public sealed class FixtureTypeVm : Observable
     public IPhotometry Photometry =>
         _ies as IPhotometry ?? (_fallback ??= new LambertianPhotometry(Math.Max(_lumens, 0)));
 
-    public string PhotometryLabel => _ies is null ? "Lambertiana (sin IES)" : System.IO.Path.GetFileName(_ies.FilePath);
+    public string PhotometryLabel => _ies is null ? "Lambertiana (sin IES)" : Path.GetFileName(_ies.FilePath);
 
     public void Initialize(string? iesPath, TypeSettings? saved, bool guessed = false)
     {
@@ -308,7 +308,7 @@ public sealed class FixtureTypeVm : Observable
     /// <summary>The type name suggested an IES the family never saved — say so and leave it replaceable.</summary>
     public void MarkGuessed()
     {
-        if (_ies is not null) Status = System.IO.Path.GetFileName(_ies.FilePath) + " · asignado por nombre, verifíquelo";
+        if (_ies is not null) Status = Path.GetFileName(_ies.FilePath) + " · asignado por nombre, verifíquelo";
     }
 
     public void AssignIes(string path)

@@ -363,16 +363,16 @@ public sealed class ProjectPlan : FrameworkElement
             ? $"Em {g.Average:0} lx · {room.TargetLux:0} req."
             : room.EvaluatedLux > 0 ? $"{room.EvaluatedLux:0} lx · {room.TargetLux:0} req."
             : $"{room.TargetLux:0} lx req.";
-        var sub2 = Text(sub, 10.5, Ink, Face, w - 6);
-        double th = title.Height + (h > 40 ? sub2.Height : 0);
-        var panel = new Rect(c.X - Math.Max(title.Width, sub2.Width) / 2 - 4, c.Y - th / 2 - 2,
-            Math.Max(title.Width, sub2.Width) + 8, th + 4);
+        var subText = Text(sub, 10.5, Ink, Face, w - 6);
+        double th = title.Height + (h > 40 ? subText.Height : 0);
+        var panel = new Rect(c.X - Math.Max(title.Width, subText.Width) / 2 - 4, c.Y - th / 2 - 2,
+            Math.Max(title.Width, subText.Width) + 8, th + 4);
         dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(205, 255, 255, 255)), null,
             panel, 2, 2);
         dc.DrawText(title, new Point(c.X - title.Width / 2, c.Y - th / 2));
         if (h > 40)
         {
-            dc.DrawText(sub2, new Point(c.X - sub2.Width / 2, c.Y - th / 2 + title.Height));
+            dc.DrawText(subText, new Point(c.X - subText.Width / 2, c.Y - th / 2 + title.Height));
         }
     }
 

@@ -165,8 +165,7 @@ public sealed class RoadVm : Observable
                 $"DPEA {o.Dpea:0.00} W/m²");
         }
         var first = options[0];
-        double current = Spacing;
-        if (first.Spacing > current + 0.5 && Length > 0)
+        if (first.Spacing > Spacing + 0.5 && Length > 0)
             lines.Add($"Con la primera opción el tramo de {Length:0} m necesitaría unos " +
                 $"{Math.Ceiling(Length / first.Spacing)} postes en lugar de {_chain.Poles.Count}.");
 
@@ -261,8 +260,8 @@ public sealed class RoadVm : Observable
 
                 // El aimado nace del par punta–nadir del modelo.
                 double tilt = type.IsAimed ? Lm.Aiming.TiltOf(data.Nadir) : 0;
-                var (nadir, axis) = Lm.Aiming.Aim(towards, new Lm.Vec3(0, 0, -1), 0, tilt);
-                yield return new Lm.PlacedFixture(type.Photometry, type.Lumens, position, nadir, axis);
+                var (axis, nadir) = Lm.Aiming.Aim(towards, new Lm.Vec3(0, 0, -1), 0, tilt);
+                yield return new Lm.PlacedFixture(type.Photometry, type.Lumens, position, axis, nadir);
             }
         }
     }
@@ -364,9 +363,9 @@ public sealed class RoadVm : Observable
             ]),
             new("ILUMINANCIA EN LOS 9 PUNTOS (APÉNDICE C)",
             [
-                new("Frente al poste (lx)", $"{Apf(0)} · {Apf(1)} · {Apf(2)}"),
-                new("A un cuarto de tramo (lx)", $"{Apf(3)} · {Apf(4)} · {Apf(5)}"),
-                new("A medio tramo (lx)", $"{Apf(6)} · {Apf(7)} · {Apf(8)}"),
+                new("Frente al poste (lx)", $"{PointText(0)} · {PointText(1)} · {PointText(2)}"),
+                new("A un cuarto de tramo (lx)", $"{PointText(3)} · {PointText(4)} · {PointText(5)}"),
+                new("A medio tramo (lx)", $"{PointText(6)} · {PointText(7)} · {PointText(8)}"),
                 new("Iluminancia promedio Eprom", $"{r.Average:0.0} lx"),
                 new("Iluminancia mínima Emín", $"{r.Minimum:0.0} lx"),
                 new("Relación Eprom / Emín", UniformityText),
@@ -453,7 +452,7 @@ public sealed class RoadVm : Observable
             Outlines = [[.. Layout.NearCurb], [.. Layout.FarCurb]],
         };
 
-        string Apf(int i) => $"P{i + 1} = {r.PointLux[i]:0.0}";
+        string PointText(int i) => $"P{i + 1} = {r.PointLux[i]:0.0}";
     }
 
     public RoadSettings ToSettings() => new()

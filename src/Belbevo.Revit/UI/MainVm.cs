@@ -386,7 +386,7 @@ public sealed class MainVm : Observable
                 var area = new Polygon([[
                     new Point2(x0 + 28, y0 + 28), new Point2(x1 - 28, y0 + 28),
                     new Point2(x1 - 28, y1 - 28), new Point2(x0 + 28, y1 - 28)]]);
-                obstructions = new Obstructions(_session.ReadObstacles(area, z - 0.1, z + 6).Item1);
+                obstructions = new Obstructions(_session.ReadObstacles(area, z - 0.1, z + 6).Boxes);
             }
 
             results.Add(EscapeRoutes.Evaluate(route, fixtures, 0.9, requirement, Signs, obstructions, 0.2));
